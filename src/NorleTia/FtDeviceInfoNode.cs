@@ -27,7 +27,7 @@ namespace NorleTia {
 			ID = ftInfoNode.ID;
 			LocId = ftInfoNode.LocId;
 			SerialNumber = ftInfoNode.SerialNumber;
-			Type = ftInfoNode.Type;
+			Type = (FtDevice)ftInfoNode.Type;
 		}
 	}
 }

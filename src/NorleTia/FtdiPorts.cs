@@ -58,6 +58,14 @@ namespace NorleTia {
 
 		internal FtdiGPIOPort(NorleTia ftdi)
 			: base(ftdi) {
+			D0 = new IOPin(this, 0, 0);
+			D1 = new IOPin(this, 0, 1);
+			D2 = new IOPin(this, 0, 2);
+			D3 = new IOPin(this, 0, 3);
+			D4 = new IOPin(this, 0, 4);
+			D5 = new IOPin(this, 0, 5);
+			D6 = new IOPin(this, 0, 6);
+			D7 = new IOPin(this, 0, 7);
 		}
 
 		/// <summary>
@@ -92,6 +100,10 @@ namespace NorleTia {
 
 		internal FtdiCBUSPort(NorleTia ftdi)
 			: base(ftdi) {
+			C0 = new IOPin(this, 0, 0);
+			C1 = new IOPin(this, 0, 1);
+			C2 = new IOPin(this, 0, 2);
+			C3 = new IOPin(this, 0, 3);
 		}
 
 		/// <summary>

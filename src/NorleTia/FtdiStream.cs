@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
-using Cyreza.CyrezaLib.Extensions;
 
 namespace NorleTia {
 	/// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cyreza.Hardware;
 
 namespace NorleTia {
   public class NorleTia : IDisposable {
@@ -35,7 +34,7 @@ namespace NorleTia {
             if (status != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
               throw new NorleTiaException(status, "GetDeviceType: " + status.ToString());
             }
-            return deviceType;
+            return (FtDevice)deviceType;
           }
         } catch (FTD2XX_NET.FTDI.FT_EXCEPTION ex) {
           throw new NorleTiaException(ex.Message, ex);
@@ -285,7 +284,11 @@ namespace NorleTia {
     #region Private Implementations
 
     private void SetFtdiDefaults() {
-      // FTDI defaults
+      // FTDI defaults: 8 data bits, 1 stop bit, no parity
+      FTD2XX_NET.FTDI.FT_STATUS status = _ftdi.SetDataCharacteristics(FTD2XX_NET.FTDI.FT_DATA_BITS.FT_BITS_8, FTD2XX_NET.FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTD2XX_NET.FTDI.FT_PARITY.FT_PARITY_NONE);
+      if (status != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
+        throw new NorleTiaException(status, "SetDataCharacteristics: " + status.ToString());
+      }
     }
 
     private void _Write(Byte data) {
@@ -358,9 +361,9 @@ namespace NorleTia {
     internal void SetCBUSPins(byte directions, byte outputs) {
       lock (_ftdiLock) {
         // Directions go in the high nibble and output levels in the low nibble of one byte.
-        // Example: directions 0x3 and outputs 0x1 give 0x31. Outputs wider than four bits would
-        // overlap the direction bits.
-        _ftdi.SetBitMode((byte)((directions << 4) | outputs), (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+        // Example: directions 0x3 and outputs 0x1 give 0x31. Outputs are masked to four bits so
+        // they cannot overlap the direction bits.
+        _ftdi.SetBitMode((byte)((directions << 4) | (outputs & 0x0F)), (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
       }
     }
 

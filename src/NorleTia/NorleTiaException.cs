@@ -37,5 +37,13 @@ namespace NorleTia
         {
             FtStatus = ftStatus;
         }
+
+        /// <summary>
+        /// Takes the driver's status, whose members are numbered as those of FtStatus.
+        /// </summary>
+        public NorleTiaException(FTD2XX_NET.FTDI.FT_STATUS ftStatus, string message)
+            : this((FtStatus)ftStatus, message)
+        {
+        }
     }
 }
