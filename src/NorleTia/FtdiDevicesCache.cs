@@ -53,6 +53,7 @@ namespace NorleTia {
 					// The list is rebuilt from a fresh device enumeration whenever the dirty flag
 					// is set, and is replaced rather than changed in place.
 					_cache = new List<FtDeviceInfoNode>(NorleTia.GetDeviceList());
+					_cacheIsDirty = false;
 				}
 			}
 			// Returns a copy, so callers cannot change the cached list.

@@ -285,6 +285,7 @@ namespace StreamLib
             if (!_listening)
             {
                 _listening = true;
+                ThreadPool.QueueUserWorkItem(delegate { this.Listen(); });
             }
         }
 
@@ -311,9 +312,10 @@ namespace StreamLib
                     // A timeout only means no data this cycle; the loop carries on.
                     bytesRead = 0;
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
-                    // An IO error ends the loop; Close ends it by clearing the flag.
+                    // An IO error, or a closed base stream refusing the read, ends the loop; Close
+                    // ends it by clearing the flag.
                     bytesRead = 0;
                     _listening = false;
                 }
@@ -400,7 +402,8 @@ namespace StreamLib
         /// </summary>
         public override void Close()
         {
-            // The listening loop stops once its current read returns.
+            // The listening loop stops once its current read returns, or on its next read of the
+            // closed base stream.
             this._listening = false;
             this.BaseStream.Close();
         }

@@ -10,7 +10,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NorleTia.Tests {
-  public class NorleTiaTests : IDisposable {
+  public partial class NorleTiaTests : IDisposable {
     SimulatedDevice _board = new SimulatedDevice("FT1", FTDI.FT_DEVICE.FT_DEVICE_232H, "Board A", "COM3");
     NorleTia _ftdi = new NorleTia(9600);
 
