@@ -141,14 +141,17 @@ namespace FTD2XX_NET {
 		}
 
 		public FT_STATUS GetDeviceType(ref FT_DEVICE DeviceType) {
-			if (_device == null) return FT_STATUS.FT_DEVICE_NOT_OPENED;
-			DeviceType = _device.Type;
-			return FT_STATUS.FT_OK;
+			FT_DEVICE type = DeviceType;
+			FT_STATUS status = OnDevice(d => type = d.Type);
+			DeviceType = type;
+			return status;
 		}
 
 		public FT_STATUS GetCOMPort(out string ComPortName) {
-			ComPortName = _device == null ? null : _device.ComPort;
-			return _device == null ? FT_STATUS.FT_DEVICE_NOT_OPENED : FT_STATUS.FT_OK;
+			string port = null;
+			FT_STATUS status = OnDevice(d => port = d.ComPort);
+			ComPortName = port;
+			return status;
 		}
 
 		public FT_STATUS SetLatency(byte Latency) { return OnDevice(d => d.Latency = Latency); }
@@ -183,11 +186,13 @@ namespace FTD2XX_NET {
 		/// Output pins read at their driven level, input pins at the level set on the device.
 		/// </summary>
 		public FT_STATUS GetPinStates(ref byte BitMode) {
-			if (_device == null) return FT_STATUS.FT_DEVICE_NOT_OPENED;
-			SimulatedDevice d = _device;
-			int pins = (d.Outputs & d.Directions) | (d.InputLevels & ~d.Directions);
-			BitMode = (byte)(d.BitMode == FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG ? pins & 0x0F : pins);
-			return FT_STATUS.FT_OK;
+			byte states = BitMode;
+			FT_STATUS status = OnDevice(d => {
+				int pins = (d.Outputs & d.Directions) | (d.InputLevels & ~d.Directions);
+				states = (byte)(d.BitMode == FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG ? pins & 0x0F : pins);
+			});
+			BitMode = states;
+			return status;
 		}
 
 		/// <summary>
