@@ -55,8 +55,10 @@ namespace Example {
       } catch (TimeoutException) {
         Console.WriteLine("No reply came.");
       }
-      foreach (var entry in stream.TransmitLog.Concat(stream.RecieveLog)) {
-        Console.WriteLine("{0}: {1}", entry.Direction, entry.MessageString);
+      lock (stream.RecieveLog) {
+        foreach (var entry in stream.TransmitLog.Concat(stream.RecieveLog)) {
+          Console.WriteLine("{0}: {1}", entry.Direction, entry.MessageString);
+        }
       }
 
       // closes the device too

@@ -96,7 +96,8 @@ namespace StreamLib
         public int Latency { get; set; }
 
         /// <summary>
-        /// Gets a log of all recieved messages.
+        /// Gets a log of all recieved messages. The listening thread adds to it under a lock on
+        /// the list, so lock the list while enumerating it.
         /// </summary>
         /// <value>The recieve log.</value>
         public List<MessageLog> RecieveLog { get; private set; }
@@ -312,7 +313,7 @@ namespace StreamLib
                     // A timeout only means no data this cycle; the loop carries on.
                     bytesRead = 0;
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ObjectDisposedException)
                 {
                     // An IO error, or a closed base stream refusing the read, ends the loop; Close
                     // ends it by clearing the flag.
@@ -320,6 +321,9 @@ namespace StreamLib
                     _listening = false;
                 }
 
+                // The receive log is locked before the buffer, so a consumer enumerating the log
+                // under its lock is not changed under it and cannot deadlock a Read.
+                lock (this.RecieveLog)
                 lock (bufferLock)
                 {
                     // If we read some bytes, buffer them

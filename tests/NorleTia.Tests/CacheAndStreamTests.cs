@@ -76,6 +76,14 @@ namespace NorleTia.Tests {
       Assert.Equal("ok?", sent.MessageString);
       Assert.Equal(MessageLog.MessageDirection.RX, stream.RecieveLog.Single().Direction);
       Assert.Equal("ok?", stream.RecieveLog.Single().MessageString);
+      // The listening thread adds to the log under the log's lock, so this enumeration holds.
+      lock (stream.RecieveLog) {
+        foreach (var entry in stream.RecieveLog) {
+          stream.Write(new byte[] { 0x21 }, 0, 1);
+          Thread.Sleep(300);
+        }
+      }
+      Assert.Equal("!", ReadText(stream, 1));
     }
 
     [Fact]
