@@ -278,6 +278,10 @@ namespace NorleTia {
 				if (status != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
 					throw new IOException(string.Format("FTDI Write error:{0}, status received after {1} attempts.", status, attempts));
 				}
+				// The write timeout can end a write with fewer bytes sent.
+				if (numBytesWritten != count) {
+					throw new IOException(string.Format("FTDI Write: {0} of {1} bytes written.", numBytesWritten, count));
+				}
 			}
 			catch (FTD2XX_NET.FTDI.FT_EXCEPTION e) {
 				throw new IOException(e.Message, e);
@@ -385,9 +389,12 @@ namespace NorleTia {
 			try {
 				if (!Ftdi.IsOpen) throw new UnauthorizedAccessException("Ftdi device is not open");
 				lock (_ftdiLock) {
-					// Discards both queues instead of sending pending output, so unsent bytes are
-					// lost.
-					Ftdi.Purge(FTD2XX_NET.FTDI.FT_PURGE.FT_PURGE_RX | FTD2XX_NET.FTDI.FT_PURGE.FT_PURGE_TX);
+					// Waits until the device has sent its transmit queue; received bytes stay
+					// queued for Read.
+					uint txQueue = 0;
+					while (Ftdi.GetTxBytesWaiting(ref txQueue) == FTD2XX_NET.FTDI.FT_STATUS.FT_OK && txQueue > 0) {
+						Thread.Sleep(1);
+					}
 				}
 			}
 			catch (FTD2XX_NET.FTDI.FT_EXCEPTION e) {

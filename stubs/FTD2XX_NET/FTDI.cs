@@ -20,6 +20,9 @@ namespace FTD2XX_NET {
 		public List<byte> Received = new List<byte>();
 		public uint BaudRate, ReadTimeout, WriteTimeout, DeadmanTimeout;
 		public bool Rts, Dtr;
+		/// <summary>Level of the CTS input (set by a test). With RTS/CTS flow control and CTS low the
+		/// device takes no bytes, so a write ends at its write timeout with none written.</summary>
+		public bool Cts = true;
 		public ushort FlowControl;
 		public byte Latency, DataBits, StopBits, Parity;
 
@@ -48,10 +51,6 @@ namespace FTD2XX_NET {
 
 		public class FT_FLOW_CONTROL {
 			public const ushort FT_FLOW_NONE = 0x0000, FT_FLOW_RTS_CTS = 0x0100;
-		}
-
-		public class FT_PURGE {
-			public const byte FT_PURGE_RX = 0x01, FT_PURGE_TX = 0x02;
 		}
 
 		public class FT_DATA_BITS {
@@ -196,17 +195,22 @@ namespace FTD2XX_NET {
 		}
 
 		/// <summary>
-		/// In async bit-bang mode each byte sets the output levels; otherwise TX is looped back to RX.
+		/// In async bit-bang mode each byte sets the output levels; otherwise TX is looped back to RX,
+		/// unless CTS holds it back.
 		/// </summary>
 		public FT_STATUS Write(byte[] dataBuffer, int numBytesToWrite, ref uint numBytesWritten) {
+			uint written = 0;
 			FT_STATUS status = OnDevice(d => {
 				if (d.BitMode == FT_BIT_MODES.FT_BIT_MODE_ASYNC_BITBANG) {
 					if (numBytesToWrite > 0) d.Outputs = dataBuffer[numBytesToWrite - 1];
+				} else if (d.FlowControl == FT_FLOW_CONTROL.FT_FLOW_RTS_CTS && !d.Cts) {
+					return;
 				} else {
 					for (int i = 0; i < numBytesToWrite; i++) d.Received.Add(dataBuffer[i]);
 				}
+				written = (uint)numBytesToWrite;
 			});
-			if (status == FT_STATUS.FT_OK) numBytesWritten = (uint)numBytesToWrite;
+			numBytesWritten = written;
 			return status;
 		}
 
@@ -239,12 +243,6 @@ namespace FTD2XX_NET {
 			// TX is looped back at once, so nothing waits.
 			TxQueue = 0;
 			return OnDevice(d => { });
-		}
-
-		public FT_STATUS Purge(uint purgemask) {
-			return OnDevice(d => {
-				if ((purgemask & FT_PURGE.FT_PURGE_RX) != 0) d.Received.Clear();
-			});
 		}
 	}
 }

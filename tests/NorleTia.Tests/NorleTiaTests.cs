@@ -102,9 +102,10 @@ namespace NorleTia.Tests {
       var buffer = new byte[5];
       Assert.Equal(5, stream.Read(buffer, 0, 5));
       Assert.Equal("hello", Encoding.ASCII.GetString(buffer));
-      stream.Write(buffer, 0, 5);
+      stream.Write(Encoding.ASCII.GetBytes("again"), 0, 5);
       stream.Flush();
-      Assert.Equal(0, stream.Read(buffer, 0, 5));
+      Assert.Equal(5, stream.Read(buffer, 0, 5));
+      Assert.Equal("again", Encoding.ASCII.GetString(buffer));
     }
 
     [Fact]
@@ -130,6 +131,10 @@ namespace NorleTia.Tests {
       Assert.Throws<UnauthorizedAccessException>(() => _ftdi.BaseStream.Write(buffer, 0, 1));
       Assert.Throws<UnauthorizedAccessException>(() => _ftdi.BaseStream.Read(buffer, 0, 1));
       Assert.Throws<IOException>(() => _ftdi.BaseStream.RtsEnable = true);
+      _ftdi.OpenBySerialNumber("FT1");
+      _ftdi.Handshake = System.IO.Ports.Handshake.RequestToSend;
+      _board.Cts = false;
+      Assert.Throws<IOException>(() => _ftdi.BaseStream.Write(buffer, 0, 1));
     }
 
     [Fact]
