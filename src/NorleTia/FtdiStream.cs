@@ -135,8 +135,11 @@ namespace NorleTia {
 					lock (_ftdiLock) {
 						// The driver sets both timeouts in one call, so the current write timeout
 						// is resent; a negative value such as -1 becomes 4294967295 after the
-						// cast.
-						Ftdi.SetTimeouts((uint)value, (uint)_writeTimeout);
+						// cast. While the device is closed the value is only stored; opening it
+						// sends both.
+						if (Ftdi.IsOpen && Ftdi.SetTimeouts((uint)value, (uint)_writeTimeout) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
+							throw new IOException("Read timeout could not be set.");
+						}
 						_readTimeout = value;
 					}
 				}
@@ -157,7 +160,9 @@ namespace NorleTia {
 					lock (_ftdiLock) {
 						// Resends the current read timeout with the new write timeout, for the
 						// same reason.
-						Ftdi.SetTimeouts((uint)_readTimeout, (uint)value);
+						if (Ftdi.IsOpen && Ftdi.SetTimeouts((uint)_readTimeout, (uint)value) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
+							throw new IOException("Write timeout could not be set.");
+						}
 						_writeTimeout = value;
 					}
 				}

@@ -140,6 +140,8 @@ namespace NorleTia {
             BaseStream.RtsEnable = true;
           }
           BaseStream.DtrEnable = true;
+          // sends both timeouts
+          BaseStream.ReadTimeout = BaseStream.ReadTimeout;
           // Baudrate is replayed last, after the handshake and RTS/DTR lines are set.
           BaseStream.Baudrate = BaseStream.Baudrate;
         }
@@ -148,6 +150,11 @@ namespace NorleTia {
         // make sure we close and cleanup
         Close();
         throw new NorleTiaException(ex.Message, ex);
+      }
+      catch (Exception ex) when (ex is NorleTiaException || ex is System.IO.IOException) {
+        // a failed status check or setting: close and cleanup too
+        Close();
+        throw;
       }
     }
 
@@ -176,12 +183,29 @@ namespace NorleTia {
 
           // cache COM port name
           CacheComPortName();
+
+          // restore state
+          BaseStream.Handshake = BaseStream.Handshake;
+          // if handshake has not been set, then set RTS
+          if (BaseStream.Handshake == System.IO.Ports.Handshake.None) {
+            BaseStream.RtsEnable = true;
+          }
+          BaseStream.DtrEnable = true;
+          // sends both timeouts
+          BaseStream.ReadTimeout = BaseStream.ReadTimeout;
+          // Baudrate is replayed last, after the handshake and RTS/DTR lines are set.
+          BaseStream.Baudrate = BaseStream.Baudrate;
         }
       }
       catch (FTD2XX_NET.FTDI.FT_EXCEPTION ex) {
         // make sure we close and cleanup
         Close();
         throw new NorleTiaException(ex.Message, ex);
+      }
+      catch (Exception ex) when (ex is NorleTiaException || ex is System.IO.IOException) {
+        // a failed status check or setting: close and cleanup too
+        Close();
+        throw;
       }
     }
     public virtual void Close(bool resetMode = true) {
@@ -210,7 +234,7 @@ namespace NorleTia {
     }
 
     public void Write(Byte[] buffer, Int32 offset, Int32 count) {
-      if (_mode != FtdiMode.UART) { throw new InvalidOperationException("Mode must be set to UART to use write functions."); }
+      if (_mode == FtdiMode.GPIO) { throw new InvalidOperationException("Mode must be set to UART or UART_CBUS to use write functions."); }
       _Write(buffer, offset, count);
     }
 
@@ -309,7 +333,13 @@ namespace NorleTia {
       UInt32 writeCount = 0;
       try {
         lock (_ftdiLock) {
-          _ftdi.Write(writeBuffer, count, ref writeCount);
+          FTD2XX_NET.FTDI.FT_STATUS status = _ftdi.Write(writeBuffer, count, ref writeCount);
+          if (status != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
+            throw new NorleTiaException(status, "Write: " + status.ToString());
+          }
+          if (writeCount != count) {
+            throw new NorleTiaException(string.Format("Write: {0} of {1} bytes written.", writeCount, count));
+          }
         }
       }
       catch (FTD2XX_NET.FTDI.FT_EXCEPTION ex) {
@@ -413,7 +443,8 @@ namespace NorleTia {
       string devRoot = @"SYSTEM\CurrentControlSet\Enum\FTDIBUS";
       // OpenSubKey returns null when the FTDIBUS key is absent, so GetSubKeyNames would then throw
       // a NullReferenceException.
-      string[] subKeyNames = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot).GetSubKeyNames();
+      var devRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot);
+      string[] subKeyNames = devRootKey.GetSubKeyNames();
       foreach (string k1 in subKeyNames) {
         var seperatorLocation = k1.LastIndexOf("+");
         if (seperatorLocation >= 0) {
@@ -423,12 +454,16 @@ namespace NorleTia {
           if (extractedSerialNumber == ftdiSerialNumber || extractedSerialNumber == ftdiSerialNumber + "A") {
             // Only the "0000" instance under the matched device key is opened, and the first match
             // wins.
-            return Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot).OpenSubKey(k1).OpenSubKey(@"0000\Device Parameters");
+            using (devRootKey)
+            using (var deviceKey = devRootKey.OpenSubKey(k1)) {
+              return deviceKey.OpenSubKey(@"0000\Device Parameters");
+            }
           }
         }
       }
 
       // couldn't find it
+      devRootKey.Close();
       return null;
     }
     #endregion
@@ -441,9 +476,11 @@ namespace NorleTia {
         // check the value of LatencyTimer
         if (System.Convert.ToInt32(registryKey.GetValue("LatencyTimer")) != latency) {
           // The key from the lookup is opened read-only; reopening it with an empty name and
-          // writable=true gives a writable handle to the same key. The read-only handle is not
-          // closed here.
+          // writable=true gives a writable handle to the same key, and the read-only handle is
+          // closed.
+          var readOnlyKey = registryKey;
           registryKey = registryKey.OpenSubKey("", true);
+          readOnlyKey.Close();
           registryKey.SetValue("LatencyTimer", latency);
         }
 

@@ -59,9 +59,14 @@ namespace NorleTia.Tests {
     }
 
     [Fact]
-    public void OpenByDescriptionOpensThatDevice() {
+    public void OpenByDescriptionOpensThatDeviceAndReplaysLineSettings() {
+      _ftdi.Handshake = System.IO.Ports.Handshake.RequestToSend;
       _ftdi.OpenByDescription("Board B");
       Assert.Equal("COM4", _ftdi.ComPortName);
+      var boardB = FTDI.Devices[1];
+      Assert.Equal(FTDI.FT_FLOW_CONTROL.FT_FLOW_RTS_CTS, boardB.FlowControl);
+      Assert.True(boardB.Dtr);
+      Assert.Equal(9600u, boardB.BaudRate);
     }
 
     [Fact]
@@ -85,13 +90,20 @@ namespace NorleTia.Tests {
     }
 
     [Fact]
-    public void WriteSendsBytesInUartModeOnly() {
+    public void WriteSendsBytesInUartModesOnlyAndReportsWhatIsNotSent() {
+      Assert.Equal(FtStatus.DeviceNotOpened, Assert.Throws<NorleTiaException>(() => _ftdi.Write(0x41)).FtStatus);
       _ftdi.OpenBySerialNumber("FT1");
       _ftdi.Write(0x41);
       _ftdi.Write(new byte[] { 1, 2, 3, 4 }, 1, 2);
-      Assert.Equal(new byte[] { 0x41, 2, 3 }, _board.Received);
+      _ftdi.Mode = FtdiMode.UART_CBUS;
+      _ftdi.Write(0x42);
+      Assert.Equal(new byte[] { 0x41, 2, 3, 0x42 }, _board.Received);
       _ftdi.Mode = FtdiMode.GPIO;
       Assert.Throws<InvalidOperationException>(() => _ftdi.Write(0x41));
+      _ftdi.Mode = FtdiMode.UART;
+      _ftdi.Handshake = System.IO.Ports.Handshake.RequestToSend;
+      _board.Cts = false;
+      Assert.Throws<NorleTiaException>(() => _ftdi.Write(0x41));
     }
 
     [Fact]
