@@ -134,16 +134,7 @@ namespace NorleTia {
           CacheComPortName();
 
           // restore state
-          BaseStream.Handshake = BaseStream.Handshake;
-          // if handshake has not been set, then set RTS
-          if (BaseStream.Handshake == System.IO.Ports.Handshake.None) {
-            BaseStream.RtsEnable = true;
-          }
-          BaseStream.DtrEnable = true;
-          // sends both timeouts
-          BaseStream.ReadTimeout = BaseStream.ReadTimeout;
-          // Baudrate is replayed last, after the handshake and RTS/DTR lines are set.
-          BaseStream.Baudrate = BaseStream.Baudrate;
+          RestoreLineSettings();
         }
       }
       catch (FTD2XX_NET.FTDI.FT_EXCEPTION ex) {
@@ -185,16 +176,7 @@ namespace NorleTia {
           CacheComPortName();
 
           // restore state
-          BaseStream.Handshake = BaseStream.Handshake;
-          // if handshake has not been set, then set RTS
-          if (BaseStream.Handshake == System.IO.Ports.Handshake.None) {
-            BaseStream.RtsEnable = true;
-          }
-          BaseStream.DtrEnable = true;
-          // sends both timeouts
-          BaseStream.ReadTimeout = BaseStream.ReadTimeout;
-          // Baudrate is replayed last, after the handshake and RTS/DTR lines are set.
-          BaseStream.Baudrate = BaseStream.Baudrate;
+          RestoreLineSettings();
         }
       }
       catch (FTD2XX_NET.FTDI.FT_EXCEPTION ex) {
@@ -313,6 +295,22 @@ namespace NorleTia {
       if (status != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) {
         throw new NorleTiaException(status, "SetDataCharacteristics: " + status.ToString());
       }
+    }
+
+    /// <summary>
+    /// Sends the line settings stored in BaseStream to the device just opened.
+    /// </summary>
+    private void RestoreLineSettings() {
+      BaseStream.Handshake = BaseStream.Handshake;
+      // if handshake has not been set, then set RTS
+      if (BaseStream.Handshake == System.IO.Ports.Handshake.None) {
+        BaseStream.RtsEnable = true;
+      }
+      BaseStream.DtrEnable = true;
+      // sends both timeouts
+      BaseStream.ReadTimeout = BaseStream.ReadTimeout;
+      // Baudrate is replayed last, after the handshake and RTS/DTR lines are set.
+      BaseStream.Baudrate = BaseStream.Baudrate;
     }
 
     private void _Write(Byte data) {
