@@ -37,7 +37,7 @@ namespace NorleTia {
 		/// <param name="portIndex">the physical port index to get inputs for. All FTDI ports have one 8-bit wide port, so this isn't used here, but needs to for multi-port devices</param>
 		/// <returns>a value indicting the 8-states on the FTDI pins configured as inputs.</returns>
 		protected override ulong _GetInputs(int portIndex) {
-			return (ulong)(Ftdi.ReadInputs());
+			return Ftdi.ReadInputs();
 		}
 	}
 

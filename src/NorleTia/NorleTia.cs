@@ -374,7 +374,7 @@ namespace NorleTia {
 
     internal void SetGPIOPinDirections(byte directions) {
       lock (_ftdiLock) {
-        _ftdi.SetBitMode(directions, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_ASYNC_BITBANG);
+        _ftdi.SetBitMode(directions, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_ASYNC_BITBANG);
       }
     }
 
@@ -391,7 +391,7 @@ namespace NorleTia {
         // Directions go in the high nibble and output levels in the low nibble of one byte.
         // Example: directions 0x3 and outputs 0x1 give 0x31. Outputs are masked to four bits so
         // they cannot overlap the direction bits.
-        _ftdi.SetBitMode((byte)((directions << 4) | (outputs & 0x0F)), (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+        _ftdi.SetBitMode((byte)((directions << 4) | (outputs & 0x0F)), FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
       }
     }
 
@@ -415,7 +415,7 @@ namespace NorleTia {
 
     internal void ResetBitMode() {
       lock (_ftdiLock) {
-        _ftdi.SetBitMode(0, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_RESET);
+        _ftdi.SetBitMode(0, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_RESET);
       }
     }
 
