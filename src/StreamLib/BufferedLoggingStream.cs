@@ -248,14 +248,12 @@ namespace StreamLib
 
                 Array.Copy(recieveBuffer, 0, buffer, offset, read);
 
-                int retval = read;
-
-                int excess = recieveBufferPosition - retval;
+                int excess = recieveBufferPosition - read;
                
                 // With count 0 nothing is copied or moved and 0 is returned.
-                if(retval > 0)
+                if(read > 0)
                 {
-                    Array.Copy(recieveBuffer, retval, recieveBuffer, 0, excess);
+                    Array.Copy(recieveBuffer, read, recieveBuffer, 0, excess);
                     recieveBufferPosition = excess;
                 }
                 return read;
@@ -337,12 +335,12 @@ namespace StreamLib
                         if (excess > 0)
                         {
                             // Move buffered message down and discard the oldest bytes
-                            int retval = recieveBufferPosition - excess;
+                            int kept = recieveBufferPosition - excess;
                             // When the new read alone fills the buffer, no older bytes survive and
                             // the position goes to 0.
-                            if(retval > 0)
+                            if(kept > 0)
                             {
-                                Array.Copy(recieveBuffer,excess, recieveBuffer, 0, retval);                            
+                                Array.Copy(recieveBuffer,excess, recieveBuffer, 0, kept);                            
                             }
                             recieveBufferPosition -= excess;
                         }
