@@ -443,17 +443,17 @@ namespace NorleTia {
       // a NullReferenceException.
       var devRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot);
       string[] subKeyNames = devRootKey.GetSubKeyNames();
-      foreach (string k1 in subKeyNames) {
-        var seperatorLocation = k1.LastIndexOf("+");
+      foreach (string subKeyName in subKeyNames) {
+        var seperatorLocation = subKeyName.LastIndexOf("+");
         if (seperatorLocation >= 0) {
-          var extractedSerialNumber = k1.Substring(seperatorLocation + 1);
+          var extractedSerialNumber = subKeyName.Substring(seperatorLocation + 1);
           // Also matches the serial number with "A" appended, so a device whose enumeration key
           // carries that suffix on its serial number is still found.
           if (extractedSerialNumber == ftdiSerialNumber || extractedSerialNumber == ftdiSerialNumber + "A") {
             // Only the "0000" instance under the matched device key is opened, and the first match
             // wins.
             using (devRootKey)
-            using (var deviceKey = devRootKey.OpenSubKey(k1)) {
+            using (var deviceKey = devRootKey.OpenSubKey(subKeyName)) {
               return deviceKey.OpenSubKey(@"0000\Device Parameters");
             }
           }
