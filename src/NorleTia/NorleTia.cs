@@ -441,8 +441,10 @@ namespace NorleTia {
       string devRoot = @"SYSTEM\CurrentControlSet\Enum\FTDIBUS";
       // OpenSubKey returns null when the FTDIBUS key is absent, so GetSubKeyNames would then throw
       // a NullReferenceException.
-      var devRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot);
-      string[] subKeyNames = devRootKey.GetSubKeyNames();
+      string[] subKeyNames;
+      using (var devRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot)) {
+        subKeyNames = devRootKey.GetSubKeyNames();
+      }
       foreach (string subKeyName in subKeyNames) {
         var seperatorLocation = subKeyName.LastIndexOf("+");
         if (seperatorLocation >= 0) {
@@ -452,16 +454,12 @@ namespace NorleTia {
           if (extractedSerialNumber == ftdiSerialNumber || extractedSerialNumber == ftdiSerialNumber + "A") {
             // Only the "0000" instance under the matched device key is opened, and the first match
             // wins.
-            using (devRootKey)
-            using (var deviceKey = devRootKey.OpenSubKey(subKeyName)) {
-              return deviceKey.OpenSubKey(@"0000\Device Parameters");
-            }
+            return Microsoft.Win32.Registry.LocalMachine.OpenSubKey(devRoot + @"\" + subKeyName + @"\0000\Device Parameters");
           }
         }
       }
 
       // couldn't find it
-      devRootKey.Close();
       return null;
     }
     #endregion
